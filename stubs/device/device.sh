@@ -4,7 +4,11 @@
 #   - its screen: an X display (Xvfb), red, showing an xterm (white) at its top left;
 #   - RFB on 5900: x11vnc asking the password RFB_PASSWORD (device.conf);
 #   - KVM redirection on 16994: x11vnc with no password (the redirection library does that
-#     port's authentication), and TLS on 16995 to it through socat with a self-signed certificate.
+#     port's authentication), and TLS on 16995 to it through socat with a self-signed certificate;
+#   - WS-Management on 16992 (wsman.py, digest credentials WSMAN_USER and WSMAN_PASSWORD; its log
+#     is DEVICE_DIR/wsman.log), and TLS on 16993 to it through socat.
+# The certificate is added to this user's trusted certificates in Mono (the store that its TLS
+# checks, and the one that X509Store reads), as a user who accepts the device's certificate would.
 # Use: bash stubs/device/device.sh start | stop
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
@@ -36,7 +40,14 @@ start() {
   [ -f "$DEVICE_DIR/device.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=localhost" \
       -keyout "$DEVICE_DIR/device.key" -out "$DEVICE_DIR/device.pem" >/dev/null 2>&1
   run socat "OPENSSL-LISTEN:16995,bind=127.0.0.1,reuseaddr,fork,cert=$DEVICE_DIR/device.pem,key=$DEVICE_DIR/device.key,verify=0" TCP:127.0.0.1:16994
-  wait_port 5900 && wait_port 16994 && wait_port 16995
+  openssl x509 -in "$DEVICE_DIR/device.pem" -outform der -out "$DEVICE_DIR/device.cer"
+  certmgr -add -c Trust "$DEVICE_DIR/device.cer" >/dev/null 2>&1
+  mkdir -p ~/.config/.mono/new-certs/Trust
+  cp "$DEVICE_DIR/device.pem" ~/.config/.mono/new-certs/Trust/"$(openssl x509 -in "$DEVICE_DIR/device.pem" -hash -noout)".0
+  : >"$DEVICE_DIR/wsman.log"
+  run python3 "$here/wsman.py" 16992
+  run socat "OPENSSL-LISTEN:16993,bind=127.0.0.1,reuseaddr,fork,cert=$DEVICE_DIR/device.pem,key=$DEVICE_DIR/device.key,verify=0" TCP:127.0.0.1:16992
+  wait_port 5900 && wait_port 16994 && wait_port 16995 && wait_port 16992 && wait_port 16993
 }
 
 case "${1:-}" in
