@@ -187,6 +187,39 @@ namespace Tests
         }
 
         [Fact]
+        public void TextCopiedOnTheRemoteMachineReachesTheLocalClipboard()
+        {
+            // x11vnc here sends no cut text when the device's selection changes, so a minimal RFB
+            // 3.8 server on a loopback port stands for the remote machine that copied the text.
+            System.Net.Sockets.TcpListener server = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            server.Start();
+            System.Threading.Thread remote = new System.Threading.Thread(() => {
+                using (System.Net.Sockets.TcpClient client = server.AcceptTcpClient())
+                {
+                    Stream s = client.GetStream();
+                    byte[] buffer = new byte[64];
+                    Action<byte[]> send = b => s.Write(b, 0, b.Length);
+                    Action<int> receive = n => { for (int got = 0; got < n; ) got += s.Read(buffer, got, n - got); };
+                    send(System.Text.Encoding.ASCII.GetBytes("RFB 003.008\n"));
+                    receive(12);
+                    send(new byte[] { 1, 1 });
+                    receive(1);
+                    send(new byte[4]);
+                    receive(1);
+                    send(new byte[] { 0, 4, 0, 4, 32, 24, 0, 1, 0, 255, 0, 255, 0, 255, 16, 8, 0, 0, 0, 0, 0, 0, 0, 1, (byte)'r' });
+                    send(new byte[] { 3, 0, 0, 0, 0, 0, 0, 11 });
+                    send(System.Text.Encoding.ASCII.GetBytes("remote text"));
+                    System.Threading.Thread.Sleep(3000);
+                }
+            });
+            remote.Start();
+            viewer.Connect("127.0.0.1:" + ((System.Net.IPEndPoint)server.LocalEndpoint).Port);
+            Assert.True(WaitFor(() => Clipboard.ContainsText() && Clipboard.GetText() == "remote text"));
+            remote.Join();
+            server.Stop();
+        }
+
+        [Fact]
         public void CheckLocalClipboardSendsLocalText()
         {
             ConnectAndSeeTheScreen("localhost:16994");
