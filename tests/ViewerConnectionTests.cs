@@ -15,7 +15,7 @@ namespace Tests
     /// screen is red with a white xterm at the top left, RFB on 5900 asks a password, the
     /// redirection port 16994 asks none.
     /// </summary>
-    public partial class ViewerConnectionTests : IDisposable
+    public class ViewerConnectionTests : IDisposable
     {
         internal static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));
 

@@ -89,7 +89,7 @@ namespace Intel.Management.Wsman
             {
                 selectorSet.Append("<w:SelectorSet>");
                 foreach (KeyValuePair<string, string> selector in selectors)
-                    selectorSet.AppendFormat("<w:Selector Name=\"{0}\">{1}</w:Selector>", selector.Key, SecurityElementEscape(selector.Value));
+                    selectorSet.AppendFormat("<w:Selector Name=\"{0}\">{1}</w:Selector>", selector.Key, System.Security.SecurityElement.Escape(selector.Value));
                 selectorSet.Append("</w:SelectorSet>");
             }
             string envelope = string.Format(
@@ -143,11 +143,6 @@ namespace Intel.Management.Wsman
             doc.LoadXml(reply);
             XmlNode bodyNode = doc.GetElementsByTagName("Body", Soap)[0];
             return bodyNode == null ? null : bodyNode.FirstChild as XmlElement;
-        }
-
-        static string SecurityElementEscape(string s)
-        {
-            return System.Security.SecurityElement.Escape(s);
         }
 
         /// <summary>The reason of a SOAP fault in reply, or null when it is none.</summary>
