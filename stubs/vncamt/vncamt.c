@@ -227,25 +227,17 @@ static int encoding_by_name(const char *s)
 
 static void send_encodings(Viewer *v)
 {
-    int32_t encodings[5] = { 0, 1, 2, -223 };
-    int n = 4;
+    static const int32_t decoded[4] = { 0, 1, 2, -223 };
     int preferred = encoding_by_name(parameter(v, "PreferredEncoding"));
-    if (preferred >= 0) {
-        memmove(encodings + 1, encodings, sizeof(int32_t) * 4);
-        encodings[0] = preferred;
-        n = 5;
-        for (int i = 1; i < n; i++)
-            if (encodings[i] == preferred) {
-                memmove(encodings + i, encodings + i + 1, sizeof(int32_t) * (size_t)(n - i - 1));
-                n--;
-                break;
-            }
-    }
-    uint8_t m[4 + 4 * 5] = { 2 };
+    uint8_t m[4 + 4 * 4] = { 2 };
+    int n = 0;
+    if (preferred >= 0)
+        put32(m + 4 + 4 * n++, (uint32_t)preferred);
+    for (int i = 0; i < 4; i++)
+        if (decoded[i] != preferred)
+            put32(m + 4 + 4 * n++, (uint32_t)decoded[i]);
     put16(m + 2, (uint16_t)n);
-    for (int i = 0; i < n; i++)
-        put32(m + 4 + 4 * i, (uint32_t)encodings[i]);
-    write_all(v, m, 4 + 4 * (size_t)n);
+    write_all(v, m, sizeof m);
 }
 
 /* ---- receiving ---- */
