@@ -211,6 +211,32 @@ namespace Tests
         }
 
         [Fact]
+        public void TypingInTheWindowReachesTheRemoteMachine()
+        {
+            // "touch" holds the menus' mnemonics t, o, c and h, which must not open them. The keys
+            // go through a message loop of Application.Run, as under Program.
+            string file = Path.Combine(DeviceSetting("DEVICE_DIR"), "typed in the window");
+            File.Delete(file);
+            Start("-host", "localhost");
+            Assert.True(Connected(), Messages);
+            System.Diagnostics.Process.Start("xdotool", "mousemove --window " + form.Handle + " 300 300 type \"touch '" + file + "'\"").WaitForExit();
+            System.Diagnostics.Process.Start("xdotool", "key Return").WaitForExit();
+            ApplicationContext loop = new ApplicationContext();
+            System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+            Timer timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) => {
+                if (File.Exists(file) || watch.ElapsedMilliseconds > 15000)
+                {
+                    timer.Stop();
+                    loop.ExitThread();
+                }
+            };
+            timer.Start();
+            Application.Run(loop);
+            Assert.True(File.Exists(file), Messages);
+        }
+
+        [Fact]
         public void ColourQualityLowIsTakenAndMaximumAndMediumAreRefusedHere()
         {
             Start("-host", "localhost");

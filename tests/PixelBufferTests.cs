@@ -9,9 +9,7 @@ namespace Tests
 {
     /// <summary>
     /// PixelBuffer's image, copy and fill updates in the formats that this machine's
-    /// System.Drawing keeps, and under rotation. libgdiplus 6.1 also writes what goes through a
-    /// lock of a part of a bitmap into the bitmap's top left corner, so each check reads the
-    /// place that an update wrote, before the next update.
+    /// System.Drawing keeps, and under rotation.
     /// </summary>
     public class PixelBufferTests : IDisposable
     {
@@ -56,6 +54,8 @@ namespace Tests
                 buffer.copyRectangle(new Rectangle(5, 5, 2, 1), new Point(4, 3));
                 Assert.Equal(Color.FromArgb(0, 255, 0), At(buffer, 5, 5));
                 Assert.Equal(Color.FromArgb(0, 0, 0), At(buffer, 6, 5));
+                // libgdiplus also copies a locked part into the top left corner: it stays red.
+                Assert.Equal(Color.FromArgb(255, 0, 0), At(buffer, 0, 0));
 
                 Assert.Throws<ArgumentException>(() => buffer.imageRectangle(new Rectangle(0, 0, 3, 1), RedBlue555));
                 Assert.Throws<ArgumentException>(() => buffer.fillRectangle(new Rectangle(0, 0, 1, 1), new byte[1]));

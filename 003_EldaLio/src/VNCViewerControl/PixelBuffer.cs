@@ -343,8 +343,8 @@ namespace EldaLio.VNCViewerControl
 			else
 				destBytesPerPixel = bytesPerPixel;
 
-			BitmapData bitmapData = rotatedBitmap.LockBits(rectangle, ImageLockMode.WriteOnly, rotatedBitmap.PixelFormat);
-			byte* destPixels = (byte*)bitmapData.Scan0.ToPointer();
+			BitmapData bitmapData;
+			byte* destPixels = LockBits(rotatedBitmap, rectangle, ImageLockMode.WriteOnly, out bitmapData);
 			int i = 0;
 				
 			fixed (byte* pSource = &pixelData[0]) 
@@ -436,9 +436,9 @@ namespace EldaLio.VNCViewerControl
 			byte[] pixelBuffer = new byte[destRot.Height * rowBytes];
 			int indexBuffer = 0;
 
-			BitmapData sourceData = sourceBitmap.LockBits(new Rectangle(sourceRot.Location, destRot.Size),
-					ImageLockMode.ReadOnly, sourceBitmap.PixelFormat);
-			byte* sourcePixels = (byte*) sourceData.Scan0;
+			BitmapData sourceData;
+			byte* sourcePixels = LockBits(sourceBitmap, new Rectangle(sourceRot.Location, destRot.Size),
+					ImageLockMode.ReadOnly, out sourceData);
 			fixed (byte* pixelBufferPointer = &pixelBuffer[0])
 			{
 				for (int y = 0; y< destRot.Height; ++y)
@@ -452,9 +452,9 @@ namespace EldaLio.VNCViewerControl
 			}
 			sourceBitmap.UnlockBits(sourceData);
 
-			BitmapData destinationData = destinationBitmap.LockBits(destRot,
-					ImageLockMode.WriteOnly, destinationBitmap.PixelFormat); 
-			byte* destinationPixels = (byte*)destinationData.Scan0;
+			BitmapData destinationData;
+			byte* destinationPixels = LockBits(destinationBitmap, destRot,
+					ImageLockMode.WriteOnly, out destinationData);
 			indexBuffer = 0;
 			fixed (byte* rectPointer = &pixelBuffer[0])
 			{
@@ -469,6 +469,20 @@ namespace EldaLio.VNCViewerControl
 			}
 			destinationBitmap.UnlockBits(destinationData);
 			control.InvalidateServerDesktop(backupDestinationRotated);
+		}
+
+
+		// libgdiplus (Mono) also copies a locked part of a bitmap into the bitmap's top-left corner
+		// when it is unlocked, so there the whole bitmap is locked and the pointer moved to the part.
+		static unsafe byte* LockBits(Bitmap bitmap, Rectangle rectangle, ImageLockMode mode, out BitmapData data)
+		{
+			if (!VNCViewerControl.runningUnderMono)
+			{
+				data = bitmap.LockBits(rectangle, mode, bitmap.PixelFormat);
+				return (byte*)data.Scan0;
+			}
+			data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size), mode, bitmap.PixelFormat);
+			return (byte*)data.Scan0 + rectangle.Y * data.Stride + rectangle.X * Image.GetPixelFormatSize(bitmap.PixelFormat) / 8;
 		}
 
 
@@ -495,8 +509,8 @@ namespace EldaLio.VNCViewerControl
 
 			destRectWidthBytes = rectangle.Width * destBytesPerPixel;
 
-			BitmapData destinationData = rotated.LockBits(rectangle, ImageLockMode.WriteOnly, rotated.PixelFormat);
-			byte *destPixels = (byte *)destinationData.Scan0.ToPointer();
+			BitmapData destinationData;
+			byte *destPixels = LockBits(rotated, rectangle, ImageLockMode.WriteOnly, out destinationData);
 
 			//	Need to diferenciate between rotated and not rotated rectangle in pixels to write
 			int rectWidthBytes = rectangle.Width * bytesPerPixel;

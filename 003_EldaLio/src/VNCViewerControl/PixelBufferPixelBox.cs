@@ -435,6 +435,16 @@ namespace EldaLio.VNCViewerControl {
          keyboard.Release(e.KeyCode);
       }
 
+      protected override bool ProcessDialogChar (char charCode) {
+         // Under Mono the form offers a character to its menu strip's mnemonics before this control,
+         // even without Alt, so plain letters such as 't' would open the Tools menu. They are taken
+         // here first; with Alt held the menus keep them.
+         if (VNCViewerControl.runningUnderMono && (ModifierKeys & Keys.Alt) == 0 && ProcessMnemonic(charCode)) {
+            return true;
+         }
+         return base.ProcessDialogChar(charCode);
+      }
+
       protected override bool ProcessMnemonic (char ch) {
          // Under Mono, keypad digits and operators already sent on key down would also arrive here
          // as mnemonics. Returning false stops them from being sent a second time.
