@@ -23,8 +23,13 @@ pids="$DEVICE_DIR/pids"
 wait_port() { for _ in $(seq 100); do (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0; sleep 0.1; done; echo "port $1 did not open" >&2; return 1; }
 run() { "$@" >>"$DEVICE_DIR/device.log" 2>&1 & echo $! >>"$pids"; }
 
+# waits (at most 10 s) until the processes that it ended are gone (or only zombies), so that a
+# start right after it finds the display and the ports free
 stop() {
-  [ -f "$pids" ] && kill $(cat "$pids") 2>/dev/null
+  [ -f "$pids" ] || return 0
+  local ended; ended=$(paste -sd, "$pids")
+  kill $(cat "$pids") 2>/dev/null
+  for _ in $(seq 100); do ps -o stat= -p "$ended" | grep -qv '^Z' || break; sleep 0.1; done
   rm -f "$pids"
 }
 
