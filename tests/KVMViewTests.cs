@@ -343,6 +343,10 @@ namespace Tests
         {
             Start("-host", "nosuchhost.invalid");
             Assert.True(WaitFor(() => Messages.Contains(Resources.STATUS_START_FAILED), 20000), Messages);
+            // An enabling run that threw is shown as well.
+            typeof(RemoteSessionForm).GetMethod("backgroundWorker1_RunWorkerCompleted", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(form, new object[] { null, new System.ComponentModel.RunWorkerCompletedEventArgs(null, new ApplicationException("no session"), false) });
+            Assert.Contains("no session", Messages);
         }
     }
 }

@@ -57,6 +57,10 @@ namespace Tests
                 // libgdiplus also copies a locked part into the top left corner: it stays red.
                 Assert.Equal(Color.FromArgb(255, 0, 0), At(buffer, 0, 0));
 
+                // A desktop resize keeps the whole picture, the right half of each row too.
+                using (PixelBuffer resized = new PixelBuffer(control, buffer, new Size(10, 6)))
+                    Assert.Equal(Color.FromArgb(0, 255, 0), At(resized, 5, 5));
+
                 Assert.Throws<ArgumentException>(() => buffer.imageRectangle(new Rectangle(0, 0, 3, 1), RedBlue555));
                 Assert.Throws<ArgumentException>(() => buffer.fillRectangle(new Rectangle(0, 0, 1, 1), new byte[1]));
             }
@@ -124,7 +128,8 @@ namespace Tests
         {
             Assert.Equal(0xff0du, VNCViewerSDK.SpecialKeyToXKeySymbol((uint)Keys.Enter));
             Assert.Equal(0xffe3u, VNCViewerSDK.SpecialKeyToXKeySymbol((uint)Keys.ControlKey));
-            Assert.Equal(0xff91u, VNCViewerSDK.SpecialKeyToXKeySymbol((uint)Keys.F1));
+            Assert.Equal(0xffbeu, VNCViewerSDK.SpecialKeyToXKeySymbol((uint)Keys.F1));
+            Assert.Equal(0xff09u, VNCViewerSDK.SpecialKeyToXKeySymbol((uint)Keys.Tab));
             Assert.Equal(VNCViewerSDK.UnconvertibleKey, VNCViewerSDK.SpecialKeyToXKeySymbol((uint)Keys.A));
             VNCViewerSDK.UseReplacementSpecialKeyToXKeySymbol = false;
             try

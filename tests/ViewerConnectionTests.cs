@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using EldaLio.VNCViewerControl;
 using EldaLio.VNCViewerSDK;
@@ -73,7 +74,8 @@ namespace Tests
 
         public void Dispose()
         {
-            viewer.Disconnect();
+            if (!viewer.IsDisposed)
+                viewer.Disconnect();
             form.Dispose();
         }
 
@@ -182,6 +184,11 @@ namespace Tests
             Assert.Equal("1", viewer.GetParameter("RelativePtr"));
             viewer.Viewer.SendPointerEvent(0, new Point(10, -5));
             Assert.True(WaitFor(() => OnDevice("xdotool", "getmouselocation").StartsWith("x:110 y:95 ")));
+            // The pointer entering the picture is put at its centre, from where movements count.
+            PictureBox box = viewer.Controls.OfType<PictureBox>().First();
+            typeof(Control).GetMethod("OnMouseEnter", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { EventArgs.Empty });
+            Assert.Equal(box.PointToScreen(new Point(box.Width / 2, box.Height / 2)), Cursor.Position);
+            typeof(Control).GetMethod("OnMouseLeave", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { EventArgs.Empty });
             viewer.EnableRelativePointerMode(false);
             Assert.False(VNCViewerControl.relativePointerMode);
         }
@@ -193,6 +200,7 @@ namespace Tests
             // 3.8 server on a loopback port stands for the remote machine that copied the text.
             System.Net.Sockets.TcpListener server = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             server.Start();
+            System.Threading.ManualResetEvent arrived = new System.Threading.ManualResetEvent(false);
             System.Threading.Thread remote = new System.Threading.Thread(() => {
                 using (System.Net.Sockets.TcpClient client = server.AcceptTcpClient())
                 {
@@ -209,12 +217,17 @@ namespace Tests
                     send(new byte[] { 0, 4, 0, 4, 32, 24, 0, 1, 0, 255, 0, 255, 0, 255, 16, 8, 0, 0, 0, 0, 0, 0, 0, 1, (byte)'r' });
                     send(new byte[] { 3, 0, 0, 0, 0, 0, 0, 11 });
                     send(System.Text.Encoding.ASCII.GetBytes("remote text"));
+                    arrived.WaitOne(15000);
+                    send(new byte[] { 3, 0, 0, 0, 0, 0, 0, 0 });
                     System.Threading.Thread.Sleep(3000);
                 }
             });
             remote.Start();
             viewer.Connect("127.0.0.1:" + ((System.Net.IPEndPoint)server.LocalEndpoint).Port);
             Assert.True(WaitFor(() => Clipboard.ContainsText() && Clipboard.GetText() == "remote text"));
+            arrived.Set();
+            // Empty text copied there empties the local clipboard.
+            Assert.True(WaitFor(() => !Clipboard.ContainsText()));
             remote.Join();
             server.Stop();
         }
@@ -227,6 +240,26 @@ namespace Tests
             viewer.CheckLocalClipboard();
             // x11vnc puts text from a client into the device's cut buffer.
             Assert.True(WaitFor(() => OnDevice("xprop", "-root CUT_BUFFER0").Contains("\"copied locally\"")));
+            // Empty text goes as well (x11vnc then keeps its cut buffer as it is).
+            viewer.Viewer.SendClientCutText("");
+        }
+
+        [Fact]
+        public void DisposedWhileConnectedItLeavesNoKeyFilter()
+        {
+            ConnectAndSeeTheScreen("localhost:16994");
+            try
+            {
+                viewer.RelativePointerMonitor = true;
+                viewer.Dispose();
+                // F8, the relative pointer toggle, pressed in the program afterwards
+                Message f8 = Message.Create(form.Handle, 0x0100, (IntPtr)0x77, IntPtr.Zero);
+                Assert.False(Application.FilterMessage(ref f8));
+            }
+            finally
+            {
+                VNCViewerControl.relativePointerMode = false;
+            }
         }
 
         [Fact]

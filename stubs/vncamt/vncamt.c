@@ -821,6 +821,17 @@ static void RotateDesktop(Viewer *v, int32_t rotation)
         v->cb.rotation(v, v->context, v->rotation);
 }
 
+/* The caller's word on the connection's transport: Close (3) shuts the connection down, which
+   then ends as a connection closed by the server would; the connection's own thread reads and
+   writes, so ready needs nothing. */
+static void TransportEvent(Viewer *v, int32_t status)
+{
+    pthread_mutex_lock(&v->lock);
+    if (status == 3 && v->fd >= 0)
+        shutdown(v->fd, SHUT_RDWR);
+    pthread_mutex_unlock(&v->lock);
+}
+
 /* Keeps the key that it is given; nothing here checks it. */
 static void SetLicense(Viewer *v, const char *key, uint32_t length)
 {
@@ -944,6 +955,7 @@ EXPORT int VNCViewerSDKInitialize(SDK *sdk, int32_t size)
     sdk->enableDisplayUpdates = EnableDisplayUpdates;
     sdk->sendClientCutText = SendClientCutText;
     sdk->rotateDesktop = RotateDesktop;
+    sdk->transportEvent = TransportEvent;
     sdk->setLicense = SetLicense;
     return 0;
 }

@@ -687,9 +687,11 @@ namespace KVMView
             }
             ShowMessage(Text);
             // The session controls are enabled before the viewer finishes connecting.
-            // ServerInitHandler later shows the remote panel.
+            // ServerInitHandler later shows the remote panel; a failed start disables them again.
             SetConnetionState(true);
-            StartViewer();
+            if (StartViewer() != 0) {
+                SetConnetionState(false);
+            }
         }
         /// <summary>
         /// Starts viewer connection and the KVM statemachine transition
@@ -783,7 +785,7 @@ namespace KVMView
         {
             int ret = 0;
             _viewerPanel.Disconnect();
-            if (_kvmObj.Port != 59000) {
+            if (_kvmObj.Port != 5900) {
                 ret = _kvmObj.Stop();
             }
             return ret;
@@ -845,8 +847,11 @@ namespace KVMView
         private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // Result is only set when DoWork ran the enabling step, so only that run copies its
-            // state back into the form's config.
-            if (e.Result != null) {
+            // state back into the form's config; a run that threw has no Result and is reported.
+            if (e.Error != null) {
+                ShowMessage(e.Error.Message);
+            }
+            else if (e.Result != null) {
                 ((WsmanConfig)e.Result).CopyTo(_wsmanConfig);
             }
             // Every completed run starts the viewer whenever a host is configured.
@@ -1009,7 +1014,9 @@ namespace KVMView
                     Close();
                     return;
                 }
-                this._wsmanConfig.Reset();
+                if (this._wsmanConfig != null) {
+                    this._wsmanConfig.Reset();
+                }
             }
         }
 

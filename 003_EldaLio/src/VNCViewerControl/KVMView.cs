@@ -67,7 +67,9 @@ namespace EldaLio.VNCViewerControl
                         }
                     }
 
-                    if (viewerControl.useScancodeExtension)
+                    // Only keys typed into this control go out as scancodes; keys for the
+                    // application's other windows are left to them.
+                    if (viewerControl.useScancodeExtension && viewerControl.ContainsFocus)
                     {
                         // Extract the scancode from the Windows message.
                         UIntPtr lParam = (UIntPtr)(void*)m.LParam;
@@ -755,9 +757,16 @@ namespace EldaLio.VNCViewerControl
 
         private void serverCutText(string text)
         {
-            // Text from the server replaces the local clipboard; it is not recorded in
-            // lastClipboardText, so the next CheckLocalClipboard sends it back once.
-            Clipboard.SetText(text);
+            // Text from the server replaces the local clipboard, and empty text clears it; it is
+            // not recorded in lastClipboardText, so the next CheckLocalClipboard sends it back once.
+            if (String.IsNullOrEmpty(text))
+            {
+                Clipboard.Clear();
+            }
+            else
+            {
+                Clipboard.SetText(text);
+            }
         }
 
         private delegate void RotationDelegate(VNCRotation rotation);
@@ -808,7 +817,10 @@ namespace EldaLio.VNCViewerControl
                 viewer.OnImageRectangleCallback -= new VNCViewerImageRectangleCallbackHandler(ImageRectangleCallback);
                 viewer.OnCopyRectangleCallback -= new VNCViewerCopyRectangleCallbackHandler(CopyRectangleCallback);
                 viewer.OnFillRectangleCallback -= new VNCViewerFillRectangleCallbackHandler(FillRectangleCallback);
+                viewer.OnServerCutTextCallback -= new VNCViewerServerCutTextCallbackHandler(ServerCutTextCallback);
                 viewer.OnRotationCallback -= new VNCViewerRotationCallbackHandler(RotationCallback);
+                // The key filter refers to this control and its viewer, so it goes with them.
+                Application.RemoveMessageFilter(filter);
                 viewer.Stop();
                 viewer.Dispose();
                 viewer = null;

@@ -91,8 +91,9 @@ namespace EldaLio.VNCViewerControl
 			byte* sourcePixels = (byte*)sourceBuffer.Scan0.ToPointer();
 			byte* destPixels = (byte*)destBuffer.Scan0.ToPointer();
 			// Rows are copied byte by byte and each pointer advances by its own stride, because
-			// row padding can differ between the two bitmaps.
-			int rowLength = sourceBounds.Width * bytesPerPixel;
+			// row padding can differ between the two bitmaps. A row's bytes come from the bitmap's
+			// own format, since the mapped format keeps 4 bytes a pixel where bytesPerPixel is 2.
+			int rowLength = sourceBounds.Width * (Image.GetPixelFormatSize(this.bitmap.PixelFormat) / 8);
 			for (int y = 0; y < sourceBounds.Height; ++y)
 			{
 				for (int i = 0; i < rowLength; ++i)
@@ -116,6 +117,11 @@ namespace EldaLio.VNCViewerControl
 			{
 				bitmap.Dispose();
 				bitmap = null;
+			}
+			if (rotatedBitmap != null)
+			{
+				rotatedBitmap.Dispose();
+				rotatedBitmap = null;
 			}
 		}
 

@@ -39,7 +39,7 @@ namespace EldaLio.VNCViewerControl {
                                        Size);
             }
             System.Windows.Forms.Cursor.Clip = newClip;
-            System.Windows.Forms.Cursor.Position = PointToScreen(new Point(0,0));
+            System.Windows.Forms.Cursor.Position = PointToScreen(new Point(Width / 2, Height / 2));
             Capture = true;
          }
          // The flag keeps the Hide and Show calls paired, so the system cursor is not left hidden

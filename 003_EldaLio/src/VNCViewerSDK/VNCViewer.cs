@@ -296,8 +296,9 @@ namespace EldaLio.VNCViewerSDK
                 writer.Flush();
 
                 // GetBuffer can be longer than the written data, so stream.Length is passed as the
-                // byte count. The buffer is pinned only during the native call.
-                fixed (byte* ptr = &stream.GetBuffer()[0])
+                // byte count. The buffer is pinned only during the native call; empty text gives
+                // an empty buffer and a null pointer with a count of 0.
+                fixed (byte* ptr = stream.GetBuffer())
                     sdk.nativeViewerSendClientCutText(nativeViewer, (IntPtr)ptr, (uint)stream.Length);
             }
         }

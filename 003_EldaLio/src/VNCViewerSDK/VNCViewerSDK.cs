@@ -154,10 +154,7 @@ namespace EldaLio.VNCViewerSDK
 		nativeViewerRotateDesktop = (Native.ViewerRotateDesktop) Marshal.GetDelegateForFunctionPointer(nativeSDK.vncViewerRotateDesktop,
 											 typeof(Native.ViewerRotateDesktop));
 
-		// The transport-event delegate is built from the same native pointer as SendPointerEvent,
-		// not from a dedicated entry; the two delegates must stay signature-compatible at the
-		// native level or calls through this one will corrupt the stack.
-		nativeViewerTransportEvent = (Native.ViewerTransportEvent) Marshal.GetDelegateForFunctionPointer(nativeSDK.vncViewerSendPointerEvent,
+		nativeViewerTransportEvent = (Native.ViewerTransportEvent) Marshal.GetDelegateForFunctionPointer(nativeSDK.vncViewerTransportEvent,
 											 typeof(Native.ViewerTransportEvent));
 
 		// Sets the native License version
@@ -181,9 +178,7 @@ namespace EldaLio.VNCViewerSDK
 	specialXKeySymbols[35] = 0xff57; // XK_End
 	specialXKeySymbols[27] = 0xff1b; // XK_Escape
 	specialXKeySymbols[43] = 0xff62; // XK_Execute
-	// Codes 112 to 115 map to the keypad F1 to F4 symbols, while 116 onward map to the plain F5 to
-	// F24 symbols; code 112 gives 0xff91, not 0xffbe.
-	specialXKeySymbols[112] = 0xff91; // XK_KP_F1
+	specialXKeySymbols[112] = 0xffbe; // XK_F1
 	specialXKeySymbols[121] = 0xffc7; // XK_F10
 	specialXKeySymbols[122] = 0xffc8; // XK_F11
 	specialXKeySymbols[123] = 0xffc9; // XK_F12
@@ -194,14 +189,14 @@ namespace EldaLio.VNCViewerSDK
 	specialXKeySymbols[128] = 0xffce; // XK_F17
 	specialXKeySymbols[129] = 0xffcf; // XK_F18
 	specialXKeySymbols[130] = 0xffd0; // XK_F19
-	specialXKeySymbols[113] = 0xff92; // XK_KP_F2
+	specialXKeySymbols[113] = 0xffbf; // XK_F2
 	specialXKeySymbols[131] = 0xffd1; // XK_F20
 	specialXKeySymbols[132] = 0xffd2; // XK_F21
 	specialXKeySymbols[133] = 0xffd3; // XK_F22
 	specialXKeySymbols[134] = 0xffd4; // XK_F23
 	specialXKeySymbols[135] = 0xffd5; // XK_F24
-	specialXKeySymbols[114] = 0xff93; // XK_KP_F3
-	specialXKeySymbols[115] = 0xff94; // XK_KP_F4
+	specialXKeySymbols[114] = 0xffc0; // XK_F3
+	specialXKeySymbols[115] = 0xffc1; // XK_F4
 	specialXKeySymbols[116] = 0xffc2; // XK_F5
 	specialXKeySymbols[117] = 0xffc3; // XK_F6
 	specialXKeySymbols[118] = 0xffc4; // XK_F7
@@ -236,13 +231,10 @@ namespace EldaLio.VNCViewerSDK
 	specialXKeySymbols[92] = 0xffec; // XK_Super_R
 	specialXKeySymbols[41] = 0xff60; // XK_Select
 	specialXKeySymbols[108] = 0xffac; // XK_KP_Separator
-	// Code 16 maps to the right Shift symbol, whereas Control and Alt map to their left-hand
-	// symbols.
-	specialXKeySymbols[16] = 0xffe2; // XK_Shift_R
+	specialXKeySymbols[16] = 0xffe1; // XK_Shift_L
 	specialXKeySymbols[44] = 0xff61; // XK_Print
 	specialXKeySymbols[109] = 0xffad; // XK_KP_Subtract
-	// Code 9 maps to the keypad Tab symbol, 0xff89.
-	specialXKeySymbols[9] = 0xff89; // XK_KP_Tab
+	specialXKeySymbols[9] = 0xff09; // XK_Tab
 	specialXKeySymbols[38] = 0xff52; // XK_Up
 	specialXKeySymbols[240] = 0xff30; // XK_Eisu_toggle
 	specialXKeySymbols[241] = 0xff26; // XK_Katakana
