@@ -3,6 +3,7 @@ using System.Collections;
 using System.ComponentModel;
 using System.Configuration.Install;
 using System.IO;
+using System.Security;
 using System.Text;
 using Microsoft.Win32;
 using SccmExtention;
@@ -162,7 +163,7 @@ namespace SccmExtention
 
                 content.Append("<Executable>");
                 content.Append("<FilePath>");
-                content.Append(Path.Combine(dirpath, "kvmview.exe"));
+                content.Append(SecurityElement.Escape(Path.Combine(dirpath, "kvmview.exe")));
                 content.Append("</FilePath>");
                 // The console replaces ##SUB:Name## with the selected device name when the action
                 // runs.
@@ -185,7 +186,7 @@ namespace SccmExtention
 
                 content.Append("<Executable>");
                 content.Append("<FilePath>");
-                content.Append(Path.Combine(dirpath, "AlarmExt.exe"));
+                content.Append(SecurityElement.Escape(Path.Combine(dirpath, "AlarmExt.exe")));
                 content.Append("</FilePath>");
                 // Unlike the KVM action, this one also passes -tls.
                 content.Append("<Parameters>-host ##SUB:Name## -dns -tls</Parameters>");
