@@ -57,12 +57,12 @@ namespace EldaLio.VNCViewerControl
 				// the 3-bit format.
 				for (int i = 0; i < 8; ++i)
 				{
-					Color oldColor = (Color)palette.Entries.GetValue(i);
+					Color oldColor = palette.Entries[i];
 					Color newColor = Color.FromArgb(255,
 						(oldColor.R == 128) ? 255 : 0,
 						(oldColor.G == 128) ? 255 : 0,
 						(oldColor.B == 128) ? 255 : 0);
-					palette.Entries.SetValue(newColor, i);
+					palette.Entries[i] = newColor;
 				}
 				bitmap.Palette = palette;
 			}
@@ -202,15 +202,15 @@ namespace EldaLio.VNCViewerControl
 
 			
 			// Each 5-bit channel is scaled to 8 bits: 31 gives 255, 16 gives 16*255/31 = 131.
-			blue32 = ((uint)blue16 * (uint) 255)/31;
-			green32 = ((uint)green16 * (uint) 255)/31;
-			red32 = ((uint)red16 * (uint) 255)/31;
+			blue32 = (blue16 * 255)/31;
+			green32 = (green16 * 255)/31;
+			red32 = (red16 * 255)/31;
 			
 
 			// Blue goes in the top byte, then green, then red, with the low byte 0; callers write
 			// these bytes in that order, which puts blue at the lowest address as 32bppRgb
 			// expects.
-			a32 = (uint)(blue32 << 24 | green32 << 16 | red32 << 8);
+			a32 = blue32 << 24 | green32 << 16 | red32 << 8;
 
 			return a32;
 		}
@@ -231,22 +231,22 @@ namespace EldaLio.VNCViewerControl
 
 		static unsafe PixelBuffer()
 		{
-			byte[] tmp = new byte[4];
-			bool isLittleEndian;
-			fixed (byte *tmp1 = &tmp[0]) {
-				IntPtr tmp2 = new IntPtr(tmp1);
-				System.Runtime.InteropServices.Marshal.WriteInt32(tmp2, 1);
-				isLittleEndian = (System.Runtime.InteropServices.Marshal.ReadByte(tmp2) == 0);
+			byte[] probe = new byte[4];
+			bool isBigEndian;
+			fixed (byte *probePointer = &probe[0]) {
+				IntPtr probeAddress = new IntPtr(probePointer);
+				System.Runtime.InteropServices.Marshal.WriteInt32(probeAddress, 1);
+				isBigEndian = (System.Runtime.InteropServices.Marshal.ReadByte(probeAddress) == 0);
 			}
 
-			supportedPixelFormats[ViewerPixelFormat.Format8bppRgb111] =               new VNCPixelFormat(8,  3, isLittleEndian, true,  1,   1,   1,  0, 1, 2);
-			supportedPixelFormats[ViewerPixelFormat.Format8bppIndexed] =              new VNCPixelFormat(8,  8, isLittleEndian, false, 0,   0,   0,  0, 0, 0);
-			supportedPixelFormats[ViewerPixelFormat.Format16bppRgb555] =              new VNCPixelFormat(16, 16, isLittleEndian, true,  31,  31,  31, 10, 5, 0);
-			supportedPixelFormats[ViewerPixelFormat.Format16bppRgb565] =              new VNCPixelFormat(16, 16, isLittleEndian, true,  31,  63,  31, 11, 5, 0);
+			supportedPixelFormats[ViewerPixelFormat.Format8bppRgb111] =               new VNCPixelFormat(8,  3, isBigEndian, true,  1,   1,   1,  0, 1, 2);
+			supportedPixelFormats[ViewerPixelFormat.Format8bppIndexed] =              new VNCPixelFormat(8,  8, isBigEndian, false, 0,   0,   0,  0, 0, 0);
+			supportedPixelFormats[ViewerPixelFormat.Format16bppRgb555] =              new VNCPixelFormat(16, 16, isBigEndian, true,  31,  31,  31, 10, 5, 0);
+			supportedPixelFormats[ViewerPixelFormat.Format16bppRgb565] =              new VNCPixelFormat(16, 16, isBigEndian, true,  31,  63,  31, 11, 5, 0);
 			
 			if (VNCViewerControl.runningUnderMono) 
 			{
-				supportedPixelFormats[ViewerPixelFormat.Format16bppRgb555Mapped] =    new VNCPixelFormat(16, 16, isLittleEndian, true, 31, 31, 31, 10, 5, 0);
+				supportedPixelFormats[ViewerPixelFormat.Format16bppRgb555Mapped] =    new VNCPixelFormat(16, 16, isBigEndian, true, 31, 31, 31, 10, 5, 0);
 			}
 
 			ViewerPixelFormat mapVNCPixelFormat;
@@ -335,22 +335,22 @@ namespace EldaLio.VNCViewerControl
 			// and slip past the check; a 100x50 rectangle at 2 bytes per pixel needs 10000 bytes.
 			if ((long)originalRect.Width * originalRect.Height * bytesPerPixel > pixelData.Length)
 				throw new ArgumentException("Pixel data is shorter than the rectangle requires.", "pixelData");
-			Bitmap rotatedBitmap = this.bitmap;
+			Bitmap targetBitmap = this.bitmap;
 			if (this.rotatedBitmap != null) {
-				rotatedBitmap = this.rotatedBitmap;
+				targetBitmap = this.rotatedBitmap;
 				// When rotated, the rectangle is mapped into the rotated bitmap and each source
 				// pixel is placed through a per-point rotation inside the update's own bounds.
 				rectangle = PixelBufferPixelBox.Rotate(originalRect, PixelBufferPixelBox.serverDesktopBounds);
 			}
 			
 			int destBytesPerPixel = 0;
-			if (currentPixelFormat == ViewerPixelFormat.Format16bppRgb555Mapped && rotatedBitmap.PixelFormat == PixelFormat.Format32bppRgb)
+			if (currentPixelFormat == ViewerPixelFormat.Format16bppRgb555Mapped && targetBitmap.PixelFormat == PixelFormat.Format32bppRgb)
 				destBytesPerPixel = 4;
 			else
 				destBytesPerPixel = bytesPerPixel;
 
 			BitmapData bitmapData;
-			byte* destPixels = LockBits(rotatedBitmap, rectangle, ImageLockMode.WriteOnly, out bitmapData);
+			byte* destPixels = LockBits(targetBitmap, rectangle, ImageLockMode.WriteOnly, out bitmapData);
 			int i = 0;
 				
 			fixed (byte* pSource = &pixelData[0]) 
@@ -395,16 +395,13 @@ namespace EldaLio.VNCViewerControl
 					}
 				}
 			}
-			rotatedBitmap.UnlockBits(bitmapData);
+			targetBitmap.UnlockBits(bitmapData);
 			control.InvalidateServerDesktop(originalRect);
 		}
 
 
 		internal unsafe void copyRectangle(Rectangle destination, Point source)
 		{
-			// The unrotated destination is kept because the repaint request is made in server
-			// coordinates.
-			Rectangle backupDestinationRotated = destination;
 			Rectangle sourceRect = new Rectangle(source, destination.Size);
 			
 			Bitmap sourceBitmap = bitmap;
@@ -474,7 +471,8 @@ namespace EldaLio.VNCViewerControl
 				}			
 			}
 			destinationBitmap.UnlockBits(destinationData);
-			control.InvalidateServerDesktop(backupDestinationRotated);
+			// The repaint request is made in server coordinates, so with the unrotated destination.
+			control.InvalidateServerDesktop(destination);
 		}
 
 
@@ -499,16 +497,16 @@ namespace EldaLio.VNCViewerControl
 			// bytesPerPixel-sized steps.
 			if (pixel.Length < bytesPerPixel)
 				throw new ArgumentException("Pixel value is shorter than one pixel.", "pixel");
-			Bitmap rotated = bitmap;
+			Bitmap targetBitmap = bitmap;
 			if (rotatedBitmap != null) 
 			{
-				rotated = rotatedBitmap;
+				targetBitmap = rotatedBitmap;
 				rectangle = PixelBufferPixelBox.Rotate(originalRect, PixelBufferPixelBox.serverDesktopBounds);
 			}
 			
 			int destBytesPerPixel = 0;
 			int destRectWidthBytes= 0;
-			if (currentPixelFormat == ViewerPixelFormat.Format16bppRgb555Mapped && rotated.PixelFormat == PixelFormat.Format32bppRgb)
+			if (currentPixelFormat == ViewerPixelFormat.Format16bppRgb555Mapped && targetBitmap.PixelFormat == PixelFormat.Format32bppRgb)
 				destBytesPerPixel = 4;
 			else
 				destBytesPerPixel = bytesPerPixel;
@@ -516,7 +514,7 @@ namespace EldaLio.VNCViewerControl
 			destRectWidthBytes = rectangle.Width * destBytesPerPixel;
 
 			BitmapData destinationData;
-			byte *destPixels = LockBits(rotated, rectangle, ImageLockMode.WriteOnly, out destinationData);
+			byte *destPixels = LockBits(targetBitmap, rectangle, ImageLockMode.WriteOnly, out destinationData);
 
 			//	Need to diferenciate between rotated and not rotated rectangle in pixels to write
 			int rectWidthBytes = rectangle.Width * bytesPerPixel;
@@ -560,7 +558,7 @@ namespace EldaLio.VNCViewerControl
 				}
 			}
 			
-			rotated.UnlockBits(destinationData);
+			targetBitmap.UnlockBits(destinationData);
 			// The repaint uses the unrotated rectangle, matching the other update methods.
 			control.InvalidateServerDesktop(originalRect);
 		}
