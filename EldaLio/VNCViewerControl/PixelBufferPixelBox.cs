@@ -162,9 +162,8 @@ namespace EldaLio.VNCViewerControl {
             Point imageCentre = PointToImage(centre);
             // Example: with the centre at image (400,300) and the pointer at image (410,295), the
             // server receives (10,-5).
-            Point imageRelative = new Point(imageLocation.X - imageCentre.X,
-                                            imageLocation.Y - imageCentre.Y);
-            return imageRelative;
+            return new Point(imageLocation.X - imageCentre.X,
+                             imageLocation.Y - imageCentre.Y);
          } else {
             // if we have just left relative pointer mode, then fix up here.
             if (!newClip.IsEmpty) {
@@ -209,8 +208,7 @@ namespace EldaLio.VNCViewerControl {
       #endregion
       #region Rotation Stuff
       public static Size Rotator(Size s, VNCRotation rot) {
-         VNCRotation rotation = rot;
-         switch(rotation)
+         switch(rot)
             {
 
             case VNCRotation.Rotation90:
@@ -241,8 +239,7 @@ namespace EldaLio.VNCViewerControl {
       } //Unrotate
 
       public static Point Rotator(Point p, VNCRotation rot) {
-         VNCRotation rotation = rot;
-         switch(rotation)
+         switch(rot)
             {
 
             // The -1 terms treat coordinates as pixel indices rather than edges, so the last pixel
@@ -293,8 +290,7 @@ namespace EldaLio.VNCViewerControl {
       } //Unrotate
 
       public static Rectangle Rotator(Rectangle r, VNCRotation rot) {
-         VNCRotation rotation = rot;
-         switch(rotation)
+         switch(rot)
             {
 
             // Each rectangle is rebuilt from its edges with FromLTRB, so that after rotation the
@@ -385,7 +381,7 @@ namespace EldaLio.VNCViewerControl {
          // in a 400-wide control gives a factor of 2, so (100,50) maps to (200,100).
          if (Size != Image.Size) {
             // The application has resized the picture box at runtime.
-            double factor = (double)Image.Width / (double)Width;
+            double factor = (double)Image.Width / Width;
             p.X = (int)(p.X * factor);
             p.Y = (int)(p.Y * factor);
          }
@@ -413,10 +409,10 @@ namespace EldaLio.VNCViewerControl {
       protected override void OnKeyDown (KeyEventArgs e) {
          base.OnKeyDown(e);
          uint keySym = VNCViewerSDK.VNCViewerSDK.SpecialKeyToXKeySymbol((uint)e.KeyCode);
-         // 0xFFFFFFFF means the SDK has no key symbol for this code. Such keys are left to arrive
+         // UnconvertibleKey means the SDK has no key symbol for this code. Such keys are left to arrive
          // as characters through OnKeyPress, while mapped keys have their KeyPress suppressed so
          // they are not sent twice.
-         if (keySym != 0xFFFFFFFF) {
+         if (keySym != VNCViewerSDK.VNCViewerSDK.UnconvertibleKey) {
             keyboard.Press(e.KeyCode, keySym);
             e.SuppressKeyPress = true;
          }
@@ -472,7 +468,7 @@ namespace EldaLio.VNCViewerControl {
 
       void ProcessCharacter(char ch) {
          uint keySym = VNCViewerSDK.VNCViewerSDK.UnicodeToXKeySymbol(ch);
-         if (keySym != 0xFFFFFFFF) {
+         if (keySym != VNCViewerSDK.VNCViewerSDK.UnconvertibleKey) {
             // With both Control and Alt held, the modifiers are released around the character and
             // then pressed again in reverse order, so the server receives the bare symbol.
             if (keyboard.IsPressed(Keys.ControlKey) && keyboard.IsPressed(Keys.Menu)) {
@@ -503,7 +499,7 @@ namespace EldaLio.VNCViewerControl {
                ch = char.ToLower(ch);
             }
             keySym = VNCViewerSDK.VNCViewerSDK.UnicodeToXKeySymbol(ch);
-            if (keySym != 0xFFFFFFFF) {
+            if (keySym != VNCViewerSDK.VNCViewerSDK.UnconvertibleKey) {
                keyboard.Press(previousKeyEvent.KeyCode, keySym);
             }
          }

@@ -85,10 +85,10 @@ namespace EldaLio.VNCViewerControl
                                 eventType = VNCKeyEventType.Down;
                             }
                             byte result = viewerControl.viewer.SendUSBKeyEvent(eventType, scancode);
-                            // Only a result of 1 swallows the message; any other result lets
+                            // Only Success swallows the message; any other result lets
                             // Windows Forms deliver the key as usual, so the viewer sends it as a
                             // keysym instead.
-                            if (result == 1)
+                            if (result == (byte)VNCUSBKeyEventResponse.Success)
                             {
                                 // The message should not be passed on any further;
                                 return true;
@@ -211,10 +211,10 @@ namespace EldaLio.VNCViewerControl
         {
             // Steps through the four rotations in order and wraps from the fourth back to
             // Rotation0; the viewer reports the result through RotationCallback.
-            VNCRotation temp = PixelBufferPixelBox.currentRotation;
-            temp++;
-            if ((int)temp > 3) temp = VNCRotation.Rotation0;
-            viewer.RotateDesktop(temp);
+            VNCRotation rotation = PixelBufferPixelBox.currentRotation;
+            rotation++;
+            if (rotation > VNCRotation.Rotation270) rotation = VNCRotation.Rotation0;
+            viewer.RotateDesktop(rotation);
         }
 
         /// <summary>
@@ -524,16 +524,16 @@ namespace EldaLio.VNCViewerControl
         /// <param name="serverNativePixelFormat">The native pixel format for the server</param>
         private void ServerInit(Size size, VNCPixelFormat serverNativePixelFormat)
         {
-            ViewerPixelFormat andNewPixelFormat = PixelBuffer.ConvertPixelFormat(serverNativePixelFormat);
+            ViewerPixelFormat nativePixelFormat = PixelBuffer.ConvertPixelFormat(serverNativePixelFormat);
             this.serverDesktopSize = size;
             PixelBufferPixelBox.serverDesktopBounds = new Rectangle(0, 0, size.Width, size.Height);
 
             // A buffer is only built here when the server's native format already matches the
             // desired one; otherwise the buffer waits for the PixelFormatChanged callback that
             // follows the requested format.
-            if (andNewPixelFormat == desiredPixelFormat)
+            if (nativePixelFormat == desiredPixelFormat)
             {
-                CreatePixelBuffer(andNewPixelFormat);
+                CreatePixelBuffer(nativePixelFormat);
             }
         }
 
@@ -607,12 +607,12 @@ namespace EldaLio.VNCViewerControl
                 pixelBuffer = newPixelBuffer;
 
                 // Restore current rotation onto pixelbuffer and pixelbuffer picturebox.
-                VNCRotation temp = PixelBufferPixelBox.currentRotation;
+                VNCRotation rotation = PixelBufferPixelBox.currentRotation;
                 // Rotation is applied to both the buffer and the picture box so that drawing and
                 // input map the same way.
-                pixelBuffer.RotateDesktop(temp);
+                pixelBuffer.RotateDesktop(rotation);
                 pixelBufferPictureBox = new PixelBufferPixelBox(viewer, pixelBuffer);
-                pixelBufferPictureBox.RotateDesktop(temp);
+                pixelBufferPictureBox.RotateDesktop(rotation);
                 this.Controls.Add(pixelBufferPictureBox);
                 
                 // resume F8 monitoring with the new setup...
@@ -684,10 +684,10 @@ namespace EldaLio.VNCViewerControl
         {
             // The unmanaged pixel pointer is only valid during the callback, so the bytes are
             // copied before the work is queued to the UI thread.
-            byte[] pd = new byte[pixelDataLength];
-            Marshal.Copy(pixelData, pd, 0, pixelDataLength);
+            byte[] pixels = new byte[pixelDataLength];
+            Marshal.Copy(pixelData, pixels, 0, pixelDataLength);
             ImageRectangleDelegate callback = new ImageRectangleDelegate(imageRectangle);
-            BeginInvoke(callback, rectangle, pd);
+            BeginInvoke(callback, rectangle, pixels);
         }
 
         /// <summary>
@@ -879,7 +879,7 @@ namespace EldaLio.VNCViewerControl
             {
                 // One scale factor serves both axes because the picture box keeps the desktop's
                 // aspect ratio; for example a 1920-wide desktop shown 960 wide gives 0.5.
-                double scale = (double)pixelBufferPictureBox.Width / (double)serverDesktopSize.Width;
+                double scale = (double)pixelBufferPictureBox.Width / serverDesktopSize.Width;
                 // The rectangle is widened by a pixel on each side to cover rounding in zoomed
                 // drawing; for example x 101 at scale 0.5 becomes 49 and width 10 becomes 7.
                 r.X = Math.Max((int)(r.X * scale) - 1, 0);
