@@ -166,9 +166,6 @@ namespace EldaLio.VNCViewerSDK
             nativeRotationCallbackDelegate = new NativeRotationCallbackDelegate(nativeRotationCallback);
             callbacks.pRotationCallback = Marshal.GetFunctionPointerForDelegate(nativeRotationCallbackDelegate);
 
-            nativeServerCutTextCallbackDelegate = new NativeServerCutTextCallbackDelegate(nativeServerCutTextCallback);
-            callbacks.pServerCutTextCallback = Marshal.GetFunctionPointerForDelegate(nativeServerCutTextCallbackDelegate);
-
             // The struct size goes along with the callback table. createDesktopWindow is passed as
             // 1 or 0. A zero handle is the only failure signal, and the constructor turns it into
             // an exception.
@@ -279,8 +276,7 @@ namespace EldaLio.VNCViewerSDK
         /// </summary>
         public byte SendUSBKeyEvent(VNCKeyEventType eventType, uint usbScancode)
         {
-            byte response = sdk.nativeViewerSendUSBKeyEvent(nativeViewer, (byte)eventType, usbScancode);
-            return response;
+            return sdk.nativeViewerSendUSBKeyEvent(nativeViewer, (byte)eventType, usbScancode);
         }
 
         /// <summary>

@@ -149,11 +149,6 @@ namespace EldaLio.VNCViewerSDK
 		nativeViewerSDKUninitialize = (Native.ViewerSDKUninitialize) Marshal.GetDelegateForFunctionPointer(nativeSDK.vncViewerSDKUninitialize,
 											 typeof(Native.ViewerSDKUninitialize));
 
-		// Sets the native platform independent version
-		// This is becuase there are some things we changed for SendPointerEvent
-		nativeViewerRotateDesktop = (Native.ViewerRotateDesktop) Marshal.GetDelegateForFunctionPointer(nativeSDK.vncViewerRotateDesktop,
-											 typeof(Native.ViewerRotateDesktop));
-
 		nativeViewerTransportEvent = (Native.ViewerTransportEvent) Marshal.GetDelegateForFunctionPointer(nativeSDK.vncViewerTransportEvent,
 											 typeof(Native.ViewerTransportEvent));
 
@@ -414,7 +409,7 @@ namespace EldaLio.VNCViewerSDK
 		{
 			// The length passed is the managed character count, which can differ from the native
 			// byte count for characters outside ANSI; s must not be null or Length throws.
-			return nativeAllocString((IntPtr)new Native.StringParameter(s), (uint)s.Length);
+			return nativeAllocString(new Native.StringParameter(s), (uint)s.Length);
 		}
 
 		// This silliness is required because .Net code cannot
