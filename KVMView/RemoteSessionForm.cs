@@ -564,7 +564,7 @@ namespace KVMView
             this.Text = string.Format(Resources.STATUS_CONNECTED, Settings.Default.Host);
             statusStrip1.Items[0].Text = string.Format("{0}x{1}", desktopSize.Width, desktopSize.Height);
             ShowMessage(Resources.STATUS_SUCCEEDED);
-            SetConnetionState(true);
+            SetConnectionState(true);
             panelRemote.Visible = true;
             richTextBox1.Visible = false;
             if (_cacheHost) {
@@ -688,9 +688,9 @@ namespace KVMView
             ShowMessage(Text);
             // The session controls are enabled before the viewer finishes connecting.
             // ServerInitHandler later shows the remote panel; a failed start disables them again.
-            SetConnetionState(true);
+            SetConnectionState(true);
             if (StartViewer() != 0) {
-                SetConnetionState(false);
+                SetConnectionState(false);
             }
         }
         /// <summary>
@@ -762,7 +762,7 @@ namespace KVMView
         /// </summary>
         public void Stop()
         {
-            SetConnetionState(false);
+            SetConnectionState(false);
             panelRemote.Visible = false;
             richTextBox1.Visible = true;
             timer1.Enabled = false;
@@ -794,7 +794,7 @@ namespace KVMView
         /// Set the controls to enable or disable a connection.
         /// </summary>
         /// <param name="enabled"></param>
-        private void SetConnetionState(bool enabled)
+        private void SetConnectionState(bool enabled)
         {
             _connected = enabled;
             maxToolStripMenuItem.Enabled = enabled;
@@ -1124,7 +1124,7 @@ namespace KVMView
 
         private void scaleToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            // A null EventArgs marks a programmatic call from SetConnetionState; only a real menu
+            // A null EventArgs marks a programmatic call from SetConnectionState; only a real menu
             // click flips the check mark.
             if (e != null) { // from UI
                 scaleToolStripMenuItem.Checked = !scaleToolStripMenuItem.Checked;

@@ -19,8 +19,7 @@ namespace SccmExtention
             // Must run before any form is created, or visual styles are not applied.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            var app = new AlarmForm();
-            Application.Run(app);
+            Application.Run(new AlarmForm());
         }
     }
 }

@@ -11,7 +11,7 @@ using static Tests.ViewerConnectionTests;
 namespace Tests
 {
     /// <summary>
-    /// KVMView's jobs through its main window, started as Program starts it, against the stand-in
+    /// What KVMView does through its main window, started as Program starts it, against the stand-in
     /// device (stubs/device) on localhost.
     /// </summary>
     public class KVMViewTests : IDisposable
