@@ -249,7 +249,7 @@ namespace EldaLio.VNCViewerControl
 				supportedPixelFormats[ViewerPixelFormat.Format16bppRgb555Mapped] =    new VNCPixelFormat(16, 16, isBigEndian, true, 31, 31, 31, 10, 5, 0);
 			}
 
-			ViewerPixelFormat mapVNCPixelFormat;
+			ViewerPixelFormat bitmapPixelFormat;
 			Bitmap bitmap;
 			BitmapData bitmapData;
 
@@ -272,24 +272,24 @@ namespace EldaLio.VNCViewerControl
 			{
 				// The 3-bit format is probed as 8bpp indexed and the mapped format as 32bpp, since
 				// those are the bitmap formats actually created for them.
-				mapVNCPixelFormat = testPixelFormat;
+				bitmapPixelFormat = testPixelFormat;
 				if (testPixelFormat == ViewerPixelFormat.Format8bppRgb111)
 				{
-					mapVNCPixelFormat = ViewerPixelFormat.Format8bppIndexed;
+					bitmapPixelFormat = ViewerPixelFormat.Format8bppIndexed;
 				}
 				if (testPixelFormat == ViewerPixelFormat.Format16bppRgb555Mapped)
 				{
-					mapVNCPixelFormat = ViewerPixelFormat.Format32bppRgb;
+					bitmapPixelFormat = ViewerPixelFormat.Format32bppRgb;
 				}
 				try
 				{
-					using (bitmap = new Bitmap(1, 1, (PixelFormat)mapVNCPixelFormat))
+					using (bitmap = new Bitmap(1, 1, (PixelFormat)bitmapPixelFormat))
 					{
-						bitmapData = bitmap.LockBits(new Rectangle(0, 0, 1, 1), ImageLockMode.WriteOnly, (PixelFormat)mapVNCPixelFormat);
+						bitmapData = bitmap.LockBits(new Rectangle(0, 0, 1, 1), ImageLockMode.WriteOnly, (PixelFormat)bitmapPixelFormat);
 						bitmap.UnlockBits(bitmapData);
 					}
 					if (defaultPixelFormat == ViewerPixelFormat.Undefined)
-						defaultPixelFormat = mapVNCPixelFormat;
+						defaultPixelFormat = bitmapPixelFormat;
 				}
 				catch
 				{
